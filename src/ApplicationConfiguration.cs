@@ -1,6 +1,7 @@
 /*
  * Sets the process-wide visual style, text rendering and DPI mode for Windows Forms.
  */
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
 static class ApplicationConfiguration
@@ -9,6 +10,8 @@ static class ApplicationConfiguration
 	{
 		Application.EnableVisualStyles();
 		Application.SetCompatibleTextRenderingDefault(false);
-		Application.SetHighDpiMode(HighDpiMode.SystemAware);
+		SetProcessDPIAware();
 	}
+	// Makes the process system DPI aware, so window geometry comes in physical pixels.
+	[DllImport("user32.dll")] static extern bool SetProcessDPIAware();
 }
