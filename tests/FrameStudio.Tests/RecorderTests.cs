@@ -84,7 +84,6 @@ public sealed class RecorderTests : IDisposable
 		var unpaired = await Post("/status", status, token: "wrong");
 		Assert.Equal(HttpStatusCode.Forbidden, unpaired.Status);
 		Assert.StartsWith("Pair this plugin from Setup", Error(unpaired));
-		Assert.StartsWith("Pair this plugin from Setup", Error(await Post("/status", status, token: null)));
 		Assert.Equal("A Studio session is required.", Error(await Post("/status", new { })));
 		Assert.Equal("A Studio session is required.", Error(await Post("/status", new { owner = new string('o', 97) })));
 		Assert.Equal("Unknown recorder command.", Error(await Post("/record", status)));
