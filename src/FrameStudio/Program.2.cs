@@ -257,7 +257,9 @@ sealed class Recorder : IDisposable {
 			message = $"Recording {crop.Width} x {crop.Height} at {fps} fps. Esc stops and saves.";
 		} catch (Exception ex) {
 			// Never strand /stop behind a process that failed while being
-			// created or initialized. The exception must propagate unchanged.
+			// created or initialized. One that failed to launch never reached "starting" and has
+			// nothing to stop, so it is only released. The exception must propagate unchanged.
+			if (ffmpeg != null && state != "starting") { ffmpeg.Dispose(); ffmpeg = null; }
 			if (ffmpeg != null) await Stop("Recording could not start.");
 			// Rethrowing through ExceptionDispatchInfo keeps the original stack trace.
 			ExceptionDispatchInfo.Capture(ex).Throw();

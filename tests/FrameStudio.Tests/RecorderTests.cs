@@ -31,7 +31,7 @@ public sealed class RecorderTests : IDisposable
 
 	public void Dispose()
 	{
-		foreach (var p in processes) { if (!p.HasExited) p.Kill(); p.Dispose(); }
+		foreach (var p in processes) { if (!p.HasExited) { p.Kill(); p.WaitForExit(); } p.Dispose(); }
 	}
 
 	[Fact]
@@ -110,7 +110,7 @@ public sealed class RecorderTests : IDisposable
 	}
 
 	[Fact]
-	public async Task StartRefusesBadValuesAMissingEditorAndAnEncoderWithoutFrames()
+	public async Task StartRefusesBadValuesAMissingEditorAndAMissingOrFramelessEncoder()
 	{
 		StartEditor(640, 360);
 		using (var recorder = new Recorder(settings))
@@ -119,6 +119,8 @@ public sealed class RecorderTests : IDisposable
 				Assert.Equal("Choose a valid viewport size, aspect and frame rate.", Error(await Post("/start", bad)));
 			Assert.StartsWith("Studio was not found.", Error(await Post("/start", Start(640, 360, studio: "No such editor"))));
 		}
+		using (var recorder = new Recorder(settings with { Ffmpeg = "/no/such/ffmpeg" }))
+			Assert.Equal("Recorder error. Restart the local recorder and try again.", Error(await Post("/start", Start(640, 360))));
 		using (var recorder = new Recorder(settings with { Ffmpeg = "/bin/false" }))
 		{
 			Assert.StartsWith("Capture did not start.", Error(await Post("/start", Start(640, 360))));
