@@ -2,13 +2,6 @@
  * Settings is a positional record, so its three values are fixed at construction and compared by
  * value. Request is the JSON body of a plugin call, read from its camelCase names.
  */
-using Microsoft.Win32;
-using System.Drawing.Imaging;
-using System.Security.Cryptography;
-using System.Text.Json;
-using System.Windows.Forms;
-using System.Collections.Concurrent;
-
 namespace FrameStudio;
 
 sealed record Settings(string Token, string Ffmpeg, string OutputDirectory);
