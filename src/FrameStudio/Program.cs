@@ -11,7 +11,6 @@ using System.Net;
 using System.Diagnostics;
 using System.Text;
 using System.Text.Json;
-using System.Runtime.ExceptionServices;
 using System.Security.Cryptography;
 namespace FrameStudio;
 
@@ -255,14 +254,13 @@ sealed class Recorder : IDisposable {
 			}
 			state = "recording";
 			message = $"Recording {crop.Width} x {crop.Height} at {fps} fps. Esc stops and saves.";
-		} catch (Exception ex) {
+		} catch {
 			// Never strand /stop behind a process that failed while being
 			// created or initialized. One that failed to launch never reached "starting" and has
 			// nothing to stop, so it is only released. The exception must propagate unchanged.
 			if (ffmpeg != null && state != "starting") { ffmpeg.Dispose(); ffmpeg = null; }
 			if (ffmpeg != null) await Stop("Recording could not start.");
-			// Rethrowing through ExceptionDispatchInfo keeps the original stack trace.
-			ExceptionDispatchInfo.Capture(ex).Throw();
+			throw;
 		}
 	}
 
