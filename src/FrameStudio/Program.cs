@@ -294,15 +294,13 @@ sealed class Recorder : IDisposable {
 		// nothing.
 		if (closing || !await gate.WaitAsync(0)) return;
 		try {
-			try {
-				if (ffmpeg == null) return;
-				// Checks run in this order, and only the first one that matches stops the clip.
-				if (ffmpeg.HasExited) await Stop("Recording ended.");
-				else if ((DateTime.UtcNow - lastBeat).TotalSeconds > 15) await Stop("Clip saved: Studio stopped responding.");
-				else if (target == null || !Windows.IsUnchanged(target)) await Stop("Clip saved: the viewport was resized or Studio was minimized.");
-				else if ((DateTime.UtcNow - started).TotalHours >= 2) await Stop("Clip saved: the two-hour session limit was reached.");
-			} catch { if (ffmpeg != null) await Stop("Recording interrupted."); }
-		} finally { gate.Release(); }
+			if (ffmpeg == null) return;
+			// Checks run in this order, and only the first one that matches stops the clip.
+			if (ffmpeg.HasExited) await Stop("Recording ended.");
+			else if ((DateTime.UtcNow - lastBeat).TotalSeconds > 15) await Stop("Clip saved: Studio stopped responding.");
+			else if (target == null || !Windows.IsUnchanged(target)) await Stop("Clip saved: the viewport was resized or Studio was minimized.");
+			else if ((DateTime.UtcNow - started).TotalHours >= 2) await Stop("Clip saved: the two-hour session limit was reached.");
+		} catch { if (ffmpeg != null) await Stop("Recording interrupted."); } finally { gate.Release(); }
 	}
 
 	/// <summary>
