@@ -8,7 +8,7 @@ using System.Text;
 
 namespace FrameStudio;
 
-sealed record CaptureTarget(IntPtr Window, IntPtr Viewport, Rect Frame, Rect Bounds, Rect Crop);
+sealed record CaptureTarget(IntPtr Window, IntPtr Viewport, Rectangle Frame, Rectangle Bounds, Rectangle Crop);
 
 static class Windows
 {
@@ -28,20 +28,20 @@ static class Windows
 	/// <summary>
 	/// The visible bounds of a top-level window, as the capture grabs them, in screen pixels.
 	/// </summary>
-	static Rect Frame(IntPtr window)
+	static Rectangle Frame(IntPtr window)
 	{
 		DwmGetWindowAttribute(window, DWMWA_EXTENDED_FRAME_BOUNDS, out var r, Marshal.SizeOf<RECT>());
-		return Rect.FromLTRB(r.Left, r.Top, r.Right, r.Bottom);
+		return Rectangle.FromLTRB(r.Left, r.Top, r.Right, r.Bottom);
 	}
 	/// <summary>
 	/// The client area of a window in screen pixels.
 	/// </summary>
-	static Rect Bounds(IntPtr window)
+	static Rectangle Bounds(IntPtr window)
 	{
 		GetClientRect(window, out var r);
 		var origin = new Point();
 		ClientToScreen(window, ref origin);
-		return new Rect(origin.X, origin.Y, r.Right, r.Bottom);
+		return new Rectangle(origin.X, origin.Y, r.Right, r.Bottom);
 	}
 	static string Title(IntPtr window)
 	{
@@ -54,13 +54,13 @@ static class Windows
 	/// Moves the viewport into frame coordinates with even sides. For 16:9 an even height needs
 	/// multiples of 32 by 18, so the largest such rectangle is centered in the viewport crop.
 	/// </summary>
-	public static Rect MakeCrop(Rect frame, Rect viewport, string aspect)
+	public static Rectangle MakeCrop(Rectangle frame, Rectangle viewport, string aspect)
 	{
 		if (!frame.Contains(viewport)) throw new InvalidOperationException("Keep the whole Studio viewport inside the Studio window.");
-		var crop = new Rect(viewport.X - frame.X, viewport.Y - frame.Y, viewport.Width & ~1, viewport.Height & ~1);
+		var crop = new Rectangle(viewport.X - frame.X, viewport.Y - frame.Y, viewport.Width & ~1, viewport.Height & ~1);
 		if (aspect != "16:9") return crop;
 		int unit = Math.Min(crop.Width / 32, crop.Height / 18);
-		return new Rect(crop.X + (crop.Width - unit * 32) / 2, crop.Y + (crop.Height - unit * 18) / 2, unit * 32, unit * 18);
+		return new Rectangle(crop.X + (crop.Width - unit * 32) / 2, crop.Y + (crop.Height - unit * 18) / 2, unit * 32, unit * 18);
 	}
 
 	/// <summary>
